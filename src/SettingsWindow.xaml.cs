@@ -324,7 +324,9 @@ public partial class SettingsWindow : UserControl
                 on.Click += (_, _) => Change(() => d["enabled"] = on.IsChecked == true ? "true" : "false");
                 row.Children.Add(on);
             }
-            row.Children.Add(new TextBlock { Text = text(item), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center });
+            var label = new TextBlock { Text = text(item), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
+            label.SetResourceReference(TextBlock.ForegroundProperty, "Text");
+            row.Children.Add(label);
             host.Children.Add(row);
         }
         if (items.Count == 0) host.Children.Add(new TextBlock { Text = "None yet.", Style = (Style)FindResource("Label") });
