@@ -95,7 +95,7 @@ public sealed class DicTextSettings
         return result;
     }
 
-    static string BaseLanguage(string? code) =>
+    internal static string BaseLanguage(string? code) =>
         (code ?? "").Trim().Split('-', '_')[0].ToLowerInvariant();
 
     // The user's instructions, plus for dictation the layout FormatStyle asks for.
