@@ -6,7 +6,8 @@ public static class AppPaths
     private static readonly string[] ImportedFiles = ["settings.json", "tokens.dat", "history.json"];
     private static readonly Lazy<string> Base = new(() => Directory.CreateDirectory(ResolveBaseDir()).FullName);
 
-    private static string ExeDir => Path.GetDirectoryName(Environment.ProcessPath) ?? AppContext.BaseDirectory;
+    // The app's own folder (the exe's, also for a single-file build).
+    private static string ExeDir => Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
     private static string UnpackagedDir =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CalbeRen");
 
