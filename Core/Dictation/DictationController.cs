@@ -135,7 +135,9 @@ public sealed class DictationController
                 return;
             }
 
-            var spoken = result.Language ?? "";
+            // The language the user speaks: the one chosen, or what the service heard when on auto.
+            var input = _settings.EffectiveInputLanguage;
+            var spoken = input != "auto" ? input : result.Language ?? "";
             if (_settings.ReviewTranslations && spoken.Length > 0 && BaseLanguage(spoken) != BaseLanguage(_settings.OutputLanguage))
             {
                 var decision = await _review.PresentAsync(new ReviewContext
@@ -227,7 +229,7 @@ public sealed class DictationController
             Tone = _settings.Tone,
             CustomPrompt = customPrompt,
             PromptMode = promptMode,
-            Vocabulary = _settings.ActiveVocabulary.ToList(),
+            Vocabulary = _settings.ActiveVocabulary,
             Glossary = _settings.GlossaryForOutputLanguage(),
         };
     }

@@ -5,7 +5,7 @@ namespace CalbeRen.Tests;
 
 public class ApiTests(ApiServerFixture server) : IClassFixture<ApiServerFixture>
 {
-    sealed class MemoryStore : ITokenStore
+    internal sealed class MemoryStore : ITokenStore
     {
         public string? Data;
         public string? Load() => Data;
