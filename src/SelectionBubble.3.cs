@@ -639,7 +639,7 @@ public sealed partial class SelectionBubble : IDisposable
         // linger while the recheck is still debouncing. This click only
         // RECORDS its position — the button-UP half (OnLeftUp) decides whether
         // anything was selected and kicks off the debounced recheck.
-        Hide();
+        HideBubbleNow();
     }
 
     /// <summary>
@@ -657,7 +657,7 @@ public sealed partial class SelectionBubble : IDisposable
         // The pending timer and recheck are cancelled even when a field badge is kept.
         _recheckPending = false;
         if (_window is { IsFieldBadge: true }) return;
-        Hide();
+        HideBubbleNow();
     }
 
     /// <summary>
@@ -764,6 +764,7 @@ public sealed partial class SelectionBubble : IDisposable
         _hook?.Dispose(); _hook = null;
         _keyHook?.Dispose(); _keyHook = null;
         _summonHotKey?.Dispose(); _summonHotKey = null;
+        _clipboardWatcher = null;
         _checkTimer?.Stop();
         _badgeTimer?.Stop();
         // Busy is forced off so a stop in the middle of a rewrite doesn't leave the bubble locked.

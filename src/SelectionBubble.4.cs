@@ -64,7 +64,7 @@ public sealed partial class SelectionBubble : IDisposable
                     return;
                 }
                 LogSurfaceDecision("selection", surface);
-                Hide();
+                HideBubbleNow();
                 return;
             }
             if (_hook is null) return;
@@ -102,7 +102,7 @@ public sealed partial class SelectionBubble : IDisposable
                 // A mouse gesture that does not look like a selection never triggers the silent
                 // copy, which would otherwise run on every ordinary click.
                 if (trigger == SelectionTrigger.Mouse && !_lastMouseSelectionLikely)
-                { Diag.Log("[bubble] skip: plain click — no clipboard fallback"); Hide(); return; }
+                { Diag.Log("[bubble] skip: plain click — no clipboard fallback"); HideBubbleNow(); return; }
                 if (IsSpreadsheetCellSurface())
                     Diag.Log("[bubble] spreadsheet selection gesture — capturing via clipboard");
                 bool editable = false, focusEditFallback = false;
@@ -130,7 +130,7 @@ public sealed partial class SelectionBubble : IDisposable
                         return;
                     }
                     Diag.Log("[bubble] skip: selection context is not editable");
-                    Hide(); return;
+                    HideBubbleNow(); return;
                 }
                 if (focusEditFallback && !editable && !ownSelectionUi)
                     Diag.Log("[bubble] editable check timed out — carrying on rather than dropping the selection");
@@ -157,7 +157,7 @@ public sealed partial class SelectionBubble : IDisposable
                 {
                     // Checked again here because the user may have pressed their clipboard
                     // shortcut during the awaits above.
-                    if (ClipboardShortcutSuppressed()) { Diag.Log("[bubble] skip clipboard fallback: user clipboard shortcut"); Hide(); return; }
+                    if (ClipboardShortcutSuppressed()) { Diag.Log("[bubble] skip clipboard fallback: user clipboard shortcut"); HideBubbleNow(); return; }
                     // The explainer for a measured regression: this busy copy
                     // interleaved with UIA uncached property reads to lock an app
                     // for ~30 s — the first thing to check if that lands again.
@@ -177,7 +177,7 @@ public sealed partial class SelectionBubble : IDisposable
                             () => SpreadsheetSelectionIsMultiCell(text), 500, false).ConfigureAwait(true))
                     {
                         Diag.Log("[bubble] spreadsheet range selected (multi-cell) — not a writing task, skipping");
-                        Hide();
+                        HideBubbleNow();
                         return;
                     }
                 }
@@ -207,14 +207,14 @@ public sealed partial class SelectionBubble : IDisposable
             // Empty, whitespace-only or over-4000-character selections never get a bubble; the
             // same 4000 cap applies to the deferred Excel read and the translation card.
             if (capture is null || string.IsNullOrWhiteSpace(capture.Text) || capture.Text.Length > 4000)
-            { Hide(); return; }
+            { HideBubbleNow(); return; }
             // The gesture has to touch the selection — see
             // GestureTouchedSelection for the two ways a click-run otherwise
             // inherits an earlier selection's text.
             if (!GestureTouchedSelection(capture, trigger))
             {
                 Diag.Log($"[bubble] click at {pt.X},{pt.Y} (press {_mouseDownPoint.X},{_mouseDownPoint.Y}) is not on the selection at {capture.Bounds} — it belongs to an earlier selection, not this click");
-                Hide();
+                HideBubbleNow();
                 return;
             }
             if (ContextMenuOpenedDuringCheck("the bubble")) return;
@@ -240,7 +240,7 @@ public sealed partial class SelectionBubble : IDisposable
         catch (Exception ex)
         {
             Diag.Log($"[bubble] check EXCEPTION: {ex.GetType().Name}: {ex.Message}");
-            Hide();
+            HideBubbleNow();
         }
         finally
         {
@@ -271,7 +271,7 @@ public sealed partial class SelectionBubble : IDisposable
         if (!beingEdited)
         {
             Diag.Log($"[bubble] excel: not editing a cell (focus={focusCls}, press={_pressFocusClass}) — skipping");
-            Hide();
+            HideBubbleNow();
             return;
         }
         Diag.Log($"[bubble] excel: in-cell selection (focus={focusCls}) — shown, text read on click");
@@ -562,7 +562,7 @@ public sealed partial class SelectionBubble : IDisposable
             && !_lastMouseDragged && !_readTranslateMatchedSiteOrPdf)
         {
             Diag.Log("[bubble] read-only double-click in an added APP — no globe; drag or triple-click to translate");
-            Hide();
+            HideBubbleNow();
             return;
         }
 

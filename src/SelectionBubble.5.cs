@@ -296,15 +296,15 @@ namespace CalbeRen.App
         private static string _browserAddressCacheTitle = "";
 
         private sealed class SelectionCapture(
-            string text,
-            Rect? bounds,
-            POINT fallbackPoint,
-            TextPatternRange? range = null)
+            string Text,
+            Rect? Bounds,
+            POINT FallbackPoint,
+            TextPatternRange? Range = null)
         {
-            public string Text { get; } = text;
-            public Rect? Bounds { get; } = bounds;
-            public POINT FallbackPoint { get; } = fallbackPoint;
-            public TextPatternRange? Range { get; } = range;
+            public string Text { get; } = Text;
+            public Rect? Bounds { get; } = Bounds;
+            public POINT FallbackPoint { get; } = FallbackPoint;
+            public TextPatternRange? Range { get; } = Range;
         }
         #endregion
 
@@ -436,10 +436,9 @@ namespace CalbeRen.App
         /// The translate CARD: its own metered request whose result is shown
         /// in the card rather than written into the field.
         /// </summary>
-        private async Task TranslateSelectionIntoCardAsync(string text, string language, string? app,
-            string? context = null, bool switchWhenAlreadyInIt = true)
+        private async Task FillTranslationCardAsync(TranslationCard card, string text, string? context, string app,
+            string language, bool switchWhenAlreadyInIt)
         {
-            var card = _window.TranslationCard;
             // The epoch taken here identifies this request. Every later write to the card checks
             // it.
             int epoch = card.BeginRequest();
@@ -521,10 +520,10 @@ namespace CalbeRen.App
             WritingSurfaceAccess Access, string Reason, string MuteKey)
         {
             /// <summary>
-            /// Any access other than Rejected still allows selection actions. The badge needs the
+            /// Any access other than Blocked still allows selection actions. The badge needs the
             /// stricter BadgeAllowed.
             /// </summary>
-            public bool AllowsSelection => Access != WritingSurfaceAccess.Rejected;
+            public bool AllowsSelection => Access != WritingSurfaceAccess.Blocked;
             public bool AllowsBadge => Access == WritingSurfaceAccess.BadgeAllowed;
         }
         #endregion

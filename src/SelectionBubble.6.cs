@@ -83,7 +83,7 @@ public sealed partial class SelectionBubble : IDisposable
                 TranslateIntoCardAsync(cursor, () => Task.FromResult((text, (string?)null)), app);
                 return;
             }
-            var mode = action == BubbleAction.Direct ? "direct" : "improve";
+            var mode = action == BubbleAction.Fix ? "direct" : "improve";
             var (customPrompt, promptMode) = _settings.ComposePrompt(true);
             RunTransformAsync(mode, _settings.OutputLanguage, customPrompt, promptMode);
         }
@@ -96,7 +96,7 @@ public sealed partial class SelectionBubble : IDisposable
         }
     }
 
-    private async void BadgeTick()
+    private async void OnBadgeTick(object? sender, EventArgs e)
     {
         if (_badgeBusy || _busy || _hook == null)
         {

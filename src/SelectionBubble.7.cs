@@ -16,7 +16,7 @@ namespace CalbeRen.App;
 /// clipboard when pasting is not safe.</summary>
 public sealed partial class SelectionBubble : IDisposable
 {
-    private async Task RunActionAsync(string mode, string? target, string? customPrompt = null,
+    private async Task RunTransformAsync(string mode, string? target, string? customPrompt = null,
                                       string? promptMode = null)
     {
         // One action at a time: a second click while a rewrite is in flight, or with nothing

@@ -297,7 +297,7 @@ public sealed partial class SelectionBubble : IDisposable
         if (_contextMenuGen == _checkContextMenuGen)
             return false;
         Diag.Log("[bubble] right-click / menu key during the selection check — dropped before " + where);
-        Hide();
+        HideBubbleNow();
         return true;
     }
 
@@ -328,6 +328,7 @@ public sealed partial class SelectionBubble : IDisposable
         _summonHotKey = new LowLevelHotKey(0x45, LowLevelHotKey.Mods.Control | LowLevelHotKey.Mods.Alt,
             () => _dispatcher.BeginInvoke(new Action(Summon)), true);
         _summonHotKey.Start();
+        _clipboardWatcher = new ClipboardWatcher();
         StartBadgePoll();
         Diag.Log($"[bubble] Start: mouseHook={_hook.Installed} keyHook={_keyHook.Installed} badge=on (summon Ctrl+Alt+E armed)");
     }
