@@ -46,13 +46,13 @@ internal sealed class TranslationCard : Window
 
         _chip = new Button { Padding = new Thickness(8, 2, 8, 2), BorderThickness = new Thickness(0), Cursor = Cursors.Hand,
             HorizontalAlignment = HorizontalAlignment.Left, ToolTip = "Translate into another language" };
-        Themed(_chip, Control.ForegroundProperty, "Brand");
-        Themed(_chip, Control.BackgroundProperty, "SelectionBg");
+        _chip.SetResourceReference(Control.ForegroundProperty, "Brand");
+        _chip.SetResourceReference(Control.BackgroundProperty, "SelectionBg");
         _chip.Click += (_, _) => OpenLanguageMenu();
 
         var close = new Button { Content = "✕", Padding = new Thickness(6, 0, 6, 0), BorderThickness = new Thickness(0),
             Background = Brushes.Transparent, Cursor = Cursors.Hand, ToolTip = "Close" };
-        Themed(close, Control.ForegroundProperty, "TextMuted");
+        close.SetResourceReference(Control.ForegroundProperty, "TextMuted");
         close.Click += (_, _) => Close();
 
         var header = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
@@ -66,16 +66,16 @@ internal sealed class TranslationCard : Window
             Background = Brushes.Transparent, FontSize = 13.5, MaxHeight = 320,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
         };
-        Themed(_body, TextBoxBase.SelectionBrushProperty, "SelectionBg");
+        _body.SetResourceReference(TextBoxBase.SelectionBrushProperty, "SelectionBg");
 
         _copy = new Button { Content = "Copy", Padding = new Thickness(12, 3, 12, 3), Margin = new Thickness(0, 10, 0, 0),
             HorizontalAlignment = HorizontalAlignment.Right, Cursor = Cursors.Hand, IsEnabled = false };
-        Themed(_copy, Control.ForegroundProperty, "Brand");
+        _copy.SetResourceReference(Control.ForegroundProperty, "Brand");
         _copy.Click += (_, _) =>
         {
             _onCopy(_translation);
             _copy.Content = "Copied";
-            Themed(_copy, Control.ForegroundProperty, "Success");
+            _copy.SetResourceReference(Control.ForegroundProperty, "Success");
         };
 
         var card = new Border
@@ -85,8 +85,8 @@ internal sealed class TranslationCard : Window
             Child = new StackPanel { Children = { header, _body, _copy } },
             Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 12, ShadowDepth = 2, Opacity = 0.25 },
         };
-        Themed(card, Border.BackgroundProperty, "PopupSurface");
-        Themed(card, Border.BorderBrushProperty, "Line");
+        card.SetResourceReference(Border.BackgroundProperty, "PopupSurface");
+        card.SetResourceReference(Border.BorderBrushProperty, "Line");
         Content = card;
 
         PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) Close(); };
@@ -142,9 +142,9 @@ internal sealed class TranslationCard : Window
         _translation = isTranslation ? text : "";
         _copy.IsEnabled = isTranslation;
         _copy.Content = "Copy";
-        Themed(_copy, Control.ForegroundProperty, "Brand");
+        _copy.SetResourceReference(Control.ForegroundProperty, "Brand");
         _body.Text = text;
-        Themed(_body, Control.ForegroundProperty, isTranslation ? "Text" : "TextMuted");
+        _body.SetResourceReference(Control.ForegroundProperty, isTranslation ? "Text" : "TextMuted");
     }
 
     private void OpenLanguageMenu()
@@ -171,7 +171,4 @@ internal sealed class TranslationCard : Window
         Left = Math.Max(vLeft, Math.Min(_anchorX - ActualWidth / 2, vLeft + SystemParameters.VirtualScreenWidth - ActualWidth));
         Top = Math.Max(vTop, Math.Min(_anchorY + 12, vTop + Math.Max(0, SystemParameters.VirtualScreenHeight - ActualHeight)));
     }
-
-    private static void Themed(FrameworkElement element, DependencyProperty property, string key)
-        => element.SetResourceReference(property, key);
 }
