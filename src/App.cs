@@ -301,7 +301,7 @@ public partial class App : System.Windows.Application
             onToggle: () => _controller.ToggleAsync(),
             onPasteLast: () => _controller.PasteLastAsync(),
             onCopyLast: () => _controller.CopyLast(),
-            onRetryLast: () => _controller.RetryLastAsync(),
+            onRetry: () => _controller.RetryLastAsync(),
             onSignIn: () => ShowLogin(),
             onSignOut: SignOut,
             onAccount: () => _main?.ShowTab("account"),
@@ -309,23 +309,23 @@ public partial class App : System.Windows.Application
             onHistory: () => _main?.ShowTab("history"),
             onSettings: () => _main?.ShowTab("dictation"),
             onFeedback: ShowFeedback,
-            onUpdate: CheckForUpdates,
+            onCheckUpdates: CheckForUpdates,
             onAbout: ShowAbout,
             onExit: () => { if (_main is not null) _main.AllowClose = true; Shutdown(); },
-            activationMode: _settings.ActivationMode,
+            activation: _settings.ActivationMode,
             holdShortcut: _settings.HoldShortcut,
-            onModeChanged: SetActivationMode,
-            onHoldShortcutChanged: SetHoldShortcut,
+            onSetActivation: SetActivationMode,
+            onSetHoldShortcut: SetHoldShortcut,
             transformMode: _settings.TransformMode,
-            onTransformModeChanged: SetTransformMode,
-            onCycleLanguages: CycleSavedPair);
+            onSetTransformMode: SetTransformMode,
+            onCyclePair: CycleSavedPair);
 
         _controller.Status += (text, isError) =>
             Application.Current.Dispatcher.InvokeAsync(() => _tray?.ShowStatus(text, isError));
         _controller.StateChanged += state =>
             Application.Current.Dispatcher.InvokeAsync(() =>
             {
-                _tray?.SetRecording(state == DictationState.Recording);
+                _tray?.SetRecording(state == DictationState.Listening);
                 _tray?.SetCanRetry(_controller.CanRetryLast);
             });
 
@@ -364,10 +364,10 @@ public partial class App : System.Windows.Application
         _main = new MainWindow(_controller, _auth, _api, _settings, _history, _injector,
             onSignIn: () => ShowLogin(),
             onFeedback: ShowFeedback,
-            onUpdate: CheckForUpdates,
+            onCheckUpdates: CheckForUpdates,
             onSaveSettings: OnSaveSettings,
             portableUpdates: _portableUpdates,
-            velopackUpdate: _update);
+            installedUpdates: _update);
         // UpdateReady can fire before this window exists, because the check starts above.
         // _updateAvailable records it, and the badge is applied here instead.
         if (_updateAvailable) _main.SetUpdateAvailable(true);
@@ -773,6 +773,7 @@ public partial class App : System.Windows.Application
         // Order: persist, rebuild hooks only if the mode or shortcut changed, toggle the bubble,
         // then notify listeners.
         SaveSettings(saved);
+        if (_history is not null) { _history.RetentionDays = saved.HistoryRetentionDays; _history.PruneExpired(); }
         ApplyActivationMode(saved.ActivationMode);
         _selectionBubble?.SetEnabled(saved.SelectionBubbleEnabled);
         SettingsPersisted?.Invoke();

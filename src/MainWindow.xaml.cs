@@ -12,7 +12,6 @@ using CalbeRen.Core.Abstractions;
 using CalbeRen.Core.Api;
 using CalbeRen.Core.Auth;
 using CalbeRen.Core.Dictation;
-using CalbeRen.Platform.Windows;
 using Brush = System.Windows.Media.Brush;
 using Brushes = System.Windows.Media.Brushes;
 
@@ -23,13 +22,13 @@ public partial class MainWindow : Window
     private readonly DictationController _controller;
     private readonly AuthService _auth;
     private readonly CalbeRenApi _api;
-    private readonly SyroLioSettings _appSettings;
+    private readonly DicTextSettings _appSettings;
     private readonly IHistoryStore _historyStore;
     private readonly ITextInjector _injector;
     private readonly Action _onSignIn;
     private readonly Action _onFeedback;
     private readonly Action _onCheckUpdates;
-    private readonly Action<SyroLioSettings> _onSaveSettings;
+    private readonly Action<DicTextSettings> _onSaveSettings;
     private readonly PortableUpdateService _portableUpdates;
     private readonly UpdateService _installedUpdates;
     private HistoryWindow? _historyView;
@@ -46,8 +45,8 @@ public partial class MainWindow : Window
     public bool AllowClose { get; set; }
 
     public MainWindow(DictationController controller, AuthService auth, CalbeRenApi api,
-        SyroLioSettings settings, IHistoryStore history, ITextInjector injector,
-        Action onSignIn, Action onFeedback, Action onCheckUpdates, Action<SyroLioSettings> onSaveSettings,
+        DicTextSettings settings, IHistoryStore history, ITextInjector injector,
+        Action onSignIn, Action onFeedback, Action onCheckUpdates, Action<DicTextSettings> onSaveSettings,
         PortableUpdateService portableUpdates, UpdateService installedUpdates)
     {
         InitializeComponent();
