@@ -164,7 +164,7 @@ public partial class MainWindow : Window
     /// Null is treated as "free". Known plans match case-insensitively ("PRO" gives "Pro"); any
     /// other value only has its first letter upper-cased ("team" gives "Team").
     /// </summary>
-    private static string PlanDisplayName(string? plan) => (plan ?? "free").ToLowerInvariant() switch
+    internal static string PlanDisplayName(string? plan) => (plan ?? "free").ToLowerInvariant() switch
     {
         "pro" => "Pro",
         "premium" => "Premium",

@@ -30,7 +30,7 @@ public sealed class PortableUpdateService
 	/// <summary>
 	/// Update hosts, tried in order: the primary host first, then the legacy one as a fallback.
 	/// </summary>
-	private static readonly string[] FeedBases =
+	internal static readonly string[] FeedBases =
 	{
 		"https://updates.example/download/windows",         // primary
 		"https://legacy-updates.example/download/windows"   // legacy — fallback
