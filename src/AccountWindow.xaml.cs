@@ -45,7 +45,7 @@ public partial class AccountWindow : UserControl
         {
             // A refused refresh signs out, and AuthStateChanged brings this page back here.
             if (!await _auth.EnsureValidAccessTokenAsync(false)) return;
-            var account = await _api.GetAccountAsync(_auth.EffectiveApiKey ?? "", _auth.DeviceId);
+            var account = await _api.GetAccountAsync(_auth.EffectiveApiKey, _auth.DeviceId);
             EmailText.Text = account.Email;
             PlanText.Text = MainWindow.PlanDisplayName(account.Plan);
             StatusText.Text = "";
