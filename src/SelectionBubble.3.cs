@@ -795,7 +795,7 @@ public sealed partial class SelectionBubble : IDisposable
 
     /// <summary>Like RunOffThreadTimed but returns only the work result.</summary>
     private static async Task<T> RunOffThreadWithTimeoutAsync<T>(
-        Func<T> work, int timeoutMs, T onTimeout)
+        Func<T> work, int timeoutMs, T onTimeout = default!)
     {
         // Without a captured context, the continuation may run on a pool thread; callers resume
         // their own context through their own await.

@@ -351,13 +351,8 @@ namespace CalbeRen.App
         /// </summary>
         private static string? ReadSelectionAtPoint(POINT pt)
         {
-            foreach (var element in AutomationCandidates(pt, SelectionTrigger.Mouse, false))
-            {
-                // An element that reports a selection made only of whitespace is skipped, and the
-                // search moves on.
-                if (TryGetSelectedText(element, out var text, out _, out _, out _, out _) && !string.IsNullOrWhiteSpace(text))
-                    return text;
-            }
+            if (TryCaptureAnySelection(pt) is { } capture)
+                return capture.Text;
             string? fromAncestors = SelectionFromAncestors(pt);
             // The prefix marks text that came from an ancestor rather than from a candidate under
             // the point.

@@ -248,7 +248,7 @@ public sealed partial class SelectionBubble : IDisposable
             }
             return null;
         });
-        // Same race as in RunOffThreadWithTimeoutCoreAsync: on timeout the UIA read keeps running
+        // Same race as in RunOffThreadTimedAsync: on timeout the UIA read keeps running
         // in the background. Result is read only when the read finished first, so it never blocks.
         var finished = await Task.WhenAny(uiaRead, Task.Delay(UiaReadTimeoutMs)).ConfigureAwait(true) == uiaRead;
         var text = finished ? uiaRead.Result : null;
@@ -286,7 +286,7 @@ public sealed partial class SelectionBubble : IDisposable
 
     // Runs a synchronous probe on the thread pool; a timeout yields onTimeout and
     // TimedOut=true, a failed probe yields onTimeout and TimedOut=false.
-    private static async Task<(T Result, bool TimedOut)> RunOffThreadWithTimeoutCoreAsync<T>(Func<T> work, int timeoutMs, T onTimeout)
+    private static async Task<(T Result, bool TimedOut)> RunOffThreadTimedAsync<T>(Func<T> work, int timeoutMs, T onTimeout)
     {
         var task = Task.Run(work);
         // The probe is not cancelled on timeout. It keeps running on the pool and its result is
