@@ -10,13 +10,9 @@ using CalbeRen.Core;
 using CalbeRen.Core.Abstractions;
 using CalbeRen.Core.Api;
 using CalbeRen.Core.Auth;
-using CalbeRen.Core.Config;
-using CalbeRen.Core.Models;
 using CalbeRen.Platform;
-using CalbeRen.UI;
 using Application = System.Windows.Application;
 using AutomationText = System.Windows.Automation.Text;
-using FocusTrace = CalbeRen.Platform.FocusTrace;
 using FormsClipboard = System.Windows.Forms.Clipboard;
 using FormsIDataObject = System.Windows.Forms.IDataObject;
 using FormsTextDataFormat = System.Windows.Forms.TextDataFormat;
@@ -297,7 +293,7 @@ public sealed partial class SelectionBubble : IDisposable
         if (_contextMenuGen == _checkContextMenuGen)
             return false;
         Diag.Log("[bubble] right-click / menu key during the selection check — dropped before " + where);
-        Hide();
+        HideBubbleNow();
         return true;
     }
 
@@ -328,6 +324,7 @@ public sealed partial class SelectionBubble : IDisposable
         _summonHotKey = new LowLevelHotKey(0x45, LowLevelHotKey.Mods.Control | LowLevelHotKey.Mods.Alt,
             () => _dispatcher.BeginInvoke(new Action(Summon)), true);
         _summonHotKey.Start();
+        _clipboardWatcher = new ClipboardWatcher();
         StartBadgePoll();
         Diag.Log($"[bubble] Start: mouseHook={_hook.Installed} keyHook={_keyHook.Installed} badge=on (summon Ctrl+Alt+E armed)");
     }
