@@ -325,7 +325,6 @@ public partial class SettingsWindow : UserControl
                 row.Children.Add(on);
             }
             var label = new TextBlock { Text = text(item), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
-            label.SetResourceReference(TextBlock.ForegroundProperty, "Text");
             row.Children.Add(label);
             host.Children.Add(row);
         }
