@@ -164,7 +164,7 @@ namespace CalbeRen.App
         private static readonly HashSet<string> WritingAssistantExcludedApps = new(StringComparer.OrdinalIgnoreCase)
         {
             // ours
-            "DicText",
+            "DicText", "CalbeRen",
             // file pickers / explorers
             "explorer", "totalcmd", "totalcmd64", "dopus", "freecommander",
             "freecommanderxe", "xyplorer", "onecommander", "files", "q-dir",
