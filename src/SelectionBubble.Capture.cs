@@ -289,11 +289,12 @@ public sealed partial class SelectionBubble
     /// <summary>
     /// A mouse gesture must touch the selection it captured: the release or the press lies within
     /// the selection's bounds plus the hit slack. Otherwise a click-run inherits an earlier
-    /// selection's text. Keyboard and summon gestures, and captures without bounds, pass.
+    /// selection's text. Keyboard and summon gestures, and captures without bounds, pass; so do
+    /// spreadsheet captures, whose zero-size rect only anchors the bubble at the cell's corner.
     /// </summary>
     private bool GestureTouchedSelection(SelectionCapture capture, SelectionTrigger trigger)
     {
-        if (trigger != SelectionTrigger.Mouse || capture.Bounds is not { IsEmpty: false } bounds)
+        if (trigger != SelectionTrigger.Mouse || capture.Bounds is not { IsEmpty: false, Width: > 0 } bounds)
             return true;
         bounds.Inflate(SelectionHitSlackX, SelectionHitSlackY);
         return bounds.Contains(capture.FallbackPoint.X, capture.FallbackPoint.Y)
