@@ -124,6 +124,8 @@ public sealed class DictationController
     private async Task ProcessAsync(string wav, IntPtr target)
     {
         bool keepWav = false;
+        // A newer recording replaces one kept for a retry, so "Retry last" never brings back an older one.
+        if (_retryWav != null) { TryDelete(_retryWav); _retryWav = null; }
         try
         {
             var result = await TranscribeWithAuthRetryAsync(wav);
@@ -138,7 +140,8 @@ public sealed class DictationController
             // The language the user speaks: the one chosen, or what the service heard when on auto.
             var input = _settings.EffectiveInputLanguage;
             var spoken = input != "auto" ? input : result.Language ?? "";
-            if (_settings.ReviewTranslations && spoken.Length > 0 && BaseLanguage(spoken) != BaseLanguage(_settings.OutputLanguage))
+            if (_settings.ReviewTranslations && spoken.Length > 0
+                && DicTextSettings.BaseLanguage(spoken) != DicTextSettings.BaseLanguage(_settings.OutputLanguage))
             {
                 var decision = await _review.PresentAsync(new ReviewContext
                 {
@@ -246,8 +249,6 @@ public sealed class DictationController
         _state = state;
         StateChanged?.Invoke(state);
     }
-
-    private static string BaseLanguage(string? code) => (code ?? "").Split('-', '_')[0].ToLowerInvariant();
 
     private static void TryDelete(string path)
     {

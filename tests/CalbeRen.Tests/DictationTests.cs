@@ -125,7 +125,7 @@ public class DictationTests(ApiServerFixture server) : IClassFixture<ApiServerFi
         await rig.Controller.ToggleAsync();
         var (text, isError) = rig.Statuses.Last();
         Assert.True(isError);
-        Assert.Contains("free", text, StringComparison.OrdinalIgnoreCase);
+        Assert.Contains("today's 0 free transforms", text);
         Assert.Equal(DictationState.Idle, rig.States.Last());
         Assert.False(rig.Controller.CanRetryLast);
     }
@@ -145,6 +145,16 @@ public class DictationTests(ApiServerFixture server) : IClassFixture<ApiServerFi
         await flaky.StartAsync();
         await rig.Controller.RetryLastAsync();
         Assert.Equal([("Recording of 2.4 seconds.", (IntPtr)7)], rig.Injector.Inserted);
+        Assert.False(rig.Controller.CanRetryLast);
+
+        // A missed dictation followed by a newer one that goes through leaves nothing to retry.
+        await flaky.StopAsync();
+        await rig.Controller.ToggleAsync();
+        await rig.Controller.ToggleAsync();
+        await flaky.StartAsync();
+        await rig.Controller.ToggleAsync();
+        await rig.Controller.ToggleAsync();
+        Assert.Equal(2, rig.Injector.Inserted.Count);
         Assert.False(rig.Controller.CanRetryLast);
     }
 
