@@ -130,7 +130,7 @@ public sealed partial class SelectionBubble
 
     /// <summary>"https://www.Example.org/a" and "example.org/a" → "example.org"; null for a
     /// search term or an address with no domain.</summary>
-    private static string? DomainOf(string? address)
+    internal static string? DomainOf(string? address)
     {
         if (string.IsNullOrWhiteSpace(address)) return null;
         string url = address.Trim();
@@ -169,7 +169,7 @@ public sealed partial class SelectionBubble
 
     // ── mute keys ────────────────────────────────────────────────────────────
 
-    private static string AppMuteKey(string process) => "app:" + process;
+    internal static string AppMuteKey(string process) => "app:" + process;
 
     /// <summary>
     /// "site:" + the domain in the browser's address bar, or null. The domain is cached per window

@@ -80,7 +80,7 @@ public partial class SettingsWindow : UserControl
     public void RefreshMutedContexts() => Loading(() =>
     {
         FillList(MutedList, _settings.BubbleMutedContexts, c => c);
-        ReadTranslateText.Text = _settings.ReadTranslateContexts.Count == 0 ? "None." : string.Join(", ", _settings.ReadTranslateContexts);
+        FillList(ReadTranslateList, _settings.ReadTranslateContexts, c => c);
         ReadPdfCheck.IsChecked = _settings.ReadTranslatePdfs;
     });
 
@@ -247,8 +247,9 @@ public partial class SettingsWindow : UserControl
         if (_instructionsEdited) Change(() => _instructionsEdited = false);
     }
 
+    // The body is required (the bubble's button sends it); a blank name shows as "Untitled".
     private void OnAddPrompt(object sender, RoutedEventArgs e) =>
-        AddEntry(_settings.CustomPrompts, null, ("name", PromptNameInput), ("body", PromptBodyInput));
+        AddEntry(_settings.CustomPrompts, null, ("body", PromptBodyInput), ("name", PromptNameInput));
 
     // ---------- dictionary and snippets ----------
 
@@ -360,7 +361,33 @@ public partial class SettingsWindow : UserControl
 
     private void OnBubble(object sender, RoutedEventArgs e) => Change(() => _settings.SelectionBubbleEnabled = BubbleCheck.IsChecked == true);
 
-    private void OnBadge(object sender, RoutedEventArgs e) => Change(() => _settings.FieldBadgeMode = BadgeCheck.IsChecked == true);
+    // The user's own choice completes the one-time badge migration, so App.LoadSettings keeps it.
+    private void OnBadge(object sender, RoutedEventArgs e) => Change(() =>
+    {
+        _settings.FieldBadgeMode = BadgeCheck.IsChecked == true;
+        _settings.FieldBadgeMigrated = true;
+    });
+
+    // Reading-list entries are written as the bubble compares them: "site:" + host, "app:" + process.
+    private void OnAddReadSite(object sender, RoutedEventArgs e) =>
+        AddReadContext(SelectionBubble.DomainOf(ReadTranslateInput.Text) is { } host ? "site:" + host : null);
+
+    private void OnAddReadApp(object sender, RoutedEventArgs e)
+    {
+        var name = ReadTranslateInput.Text.Trim().ToLowerInvariant();
+        if (name.EndsWith(".exe", StringComparison.Ordinal)) name = name[..^4];
+        AddReadContext(name.Length > 0 ? SelectionBubble.AppMuteKey(name) : null);
+    }
+
+    private void AddReadContext(string? key)
+    {
+        if (key is null) { ReadTranslateInput.Focus(); return; }
+        Change(() => _settings.ReadTranslateContexts.Add(key));
+        ReadTranslateInput.Clear();
+        RefreshMutedContexts();
+    }
+
+    private void OnReadPdf(object sender, RoutedEventArgs e) => Change(() => _settings.ReadTranslatePdfs = ReadPdfCheck.IsChecked == true);
 
     private void OnTryBubble(object sender, RoutedEventArgs e)
     {
