@@ -62,7 +62,7 @@ public sealed class LowLevelHotKey : IDisposable
     readonly Action _onPressed;
     readonly bool _swallow;
     readonly LlHook _hook;
-    bool _held;
+    bool _held, _altGrCtrl;
 
     public LowLevelHotKey(uint vk, Mods mods, Action onPressed, bool swallow)
     {
@@ -79,6 +79,8 @@ public sealed class LowLevelHotKey : IDisposable
 
     bool OnKey(uint vk, bool down, uint scan)
     {
+        // The left Ctrl that AltGr sends along: while it is held, Ctrl+Alt is AltGr (AltGr+E types €).
+        if (vk == 0xA2 && scan == 0x21D) _altGrCtrl = down;
         if (vk != _vk) return false;
         if (!down)
         {
@@ -89,7 +91,7 @@ public sealed class LowLevelHotKey : IDisposable
         // Auto-repeat of a held hotkey fires nothing more.
         if (!_held)
         {
-            if (InputNative.ModsDown() != (int)_mods) return false;
+            if (InputNative.ModsDown() != (int)_mods || _altGrCtrl && InputNative.IsDown(0xA2)) return false;
             _held = true;
             if (_swallow && (_mods & (Mods.Alt | Mods.Win)) != 0) InputNative.SendMaskKey();
             _onPressed();

@@ -33,7 +33,34 @@ public sealed class TextInjector : ITextInjector
 
     static bool UserClipboardKeySince(long tick) => UserClipboardKeyAt >= tick;
 
-    public IntPtr CurrentTarget() => GetForegroundWindow();
+    // The last foreground window of another app. A click on the tray makes the taskbar, then
+    // DicText's own window, the foreground, so the app the user writes in is followed as the
+    // foreground changes. The hook reports to the creating thread, which pumps messages.
+    readonly WinEventProc _onForeground;
+    IntPtr _lastOtherApp;
+
+    public TextInjector()
+    {
+        _onForeground = (_, _, hwnd, _, _, _, _) => { if (IsOtherApp(hwnd)) _lastOtherApp = hwnd; };
+        SetWinEventHook(EVENT_SYSTEM_FOREGROUND, EVENT_SYSTEM_FOREGROUND, IntPtr.Zero, _onForeground, 0, 0, WINEVENT_OUTOFCONTEXT);
+        _onForeground(IntPtr.Zero, 0, GetForegroundWindow(), 0, 0, 0, 0);
+    }
+
+    static bool IsOtherApp(IntPtr hwnd)
+    {
+        if (hwnd == IntPtr.Zero) return false;
+        GetWindowThreadProcessId(hwnd, out uint pid);
+        var name = new char[64];
+        return pid != (uint)Environment.ProcessId && new string(name, 0, GetClassName(hwnd, name, name.Length))
+            is not ("Shell_TrayWnd" or "Shell_SecondaryTrayWnd" or "NotifyIconOverflowWindow");
+    }
+
+    // The app the user is writing in: the foreground window when it is another app's, else the last one that was.
+    public IntPtr CurrentTarget()
+    {
+        var foreground = GetForegroundWindow();
+        return IsOtherApp(foreground) || _lastOtherApp == IntPtr.Zero ? foreground : _lastOtherApp;
+    }
 
     public async Task<InsertResult> InsertAsync(string text, IntPtr target)
     {

@@ -743,8 +743,11 @@ public partial class App : System.Windows.Application
         _tray?.ShowStatus("Signed out", false);
     }
 
-    private void ShowFeedback()
+    private async void ShowFeedback()
     {
+        // An expired token would be refused; an unreachable service still ends in the mail fallback.
+        try { if (_auth is not null) await _auth.EnsureValidAccessTokenAsync(false); }
+        catch (Exception ex) { Log("feedback: token refresh failed: " + ex.Message); }
         new FeedbackWindow(_api!, _auth?.EffectiveApiKey ?? "", _auth?.DeviceId ?? "").ShowDialog();
     }
 

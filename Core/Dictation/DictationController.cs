@@ -248,6 +248,7 @@ public sealed class DictationController
     {
         _state = state;
         StateChanged?.Invoke(state);
+        if (state == DictationState.Transcribing) Status?.Invoke("Transcribing…", false);
     }
 
     private static void TryDelete(string path)

@@ -83,7 +83,7 @@ public class DictationTests(ApiServerFixture server) : IClassFixture<ApiServerFi
         Assert.Equal([DictationState.Listening, DictationState.Transcribing, DictationState.Idle], rig.States);
         Assert.Equal([("Recording of 2.4 seconds.", (IntPtr)7)], rig.Injector.Inserted);
         Assert.Equal("Recording of 2.4 seconds.", Assert.Single(rig.History.Entries).FinalText);
-        Assert.False(rig.Statuses.Last().IsError);
+        Assert.Equal([("Transcribing…", false), ("Inserted", false)], rig.Statuses);
         Assert.False(rig.Controller.CanRetryLast);
     }
 
