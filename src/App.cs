@@ -447,7 +447,7 @@ public partial class App : System.Windows.Application
 
         // Portable builds never use Velopack (it has no per-user install home).
         if (AppPaths.IsPortable) _ = CheckPortableUpdateAtStartupAsync();
-        else _update.CheckAsync();
+        else if (!PackagedApp.IsPackaged) _update.CheckAsync(); // Store builds update through the Store.
     }
 
     private void ApplyActivationMode(ActivationMode mode)
@@ -952,7 +952,8 @@ public partial class App : System.Windows.Application
     }
 
     /// <summary>The most recent background settings write. Serialization is synchronous on the
-    /// caller's thread — only the file I/O goes async, and a lock serializes the writes.</summary>
+    /// caller's thread — only the file I/O goes async, and each write is chained after the one
+    /// before it, so they land in call order.</summary>
     private static readonly object _settingsWriteLock = new();
     private static Task _lastSettingsWrite = Task.CompletedTask;
 
@@ -963,8 +964,8 @@ public partial class App : System.Windows.Application
         try { json = JsonSerializer.Serialize(s, new JsonSerializerOptions { WriteIndented = true }); }
         catch { return; }
         // The JSON was captured above on the caller's thread, so later edits to s never leak into
-        // this write. Only the newest task is kept, because OnExit waits on just that one.
-        _lastSettingsWrite = Task.Run(() =>
+        // this write. Only the newest task is kept: OnExit waits on it, and it runs after all the others.
+        _lastSettingsWrite = _lastSettingsWrite.ContinueWith(_ =>
         {
             lock (_settingsWriteLock)
             {
@@ -975,7 +976,7 @@ public partial class App : System.Windows.Application
                 }
                 catch { }
             }
-        });
+        }, TaskScheduler.Default);
     }
 
     protected override void OnExit(ExitEventArgs e)

@@ -57,6 +57,7 @@ internal sealed class BubbleWindow : Window
     private bool _expanded = true;
     private DispatcherTimer? _collapseTimer;
     private DispatcherTimer? _autoHideTimer;
+    private DispatcherTimer? _errorTimer;
 
     // The bubble's anchor, kept so a collapse/expand can re-seat the window around the same point.
     private double _posX;
@@ -313,6 +314,8 @@ internal sealed class BubbleWindow : Window
             // CollapseFieldBadge.
             if (_compact && _expanded && !_fieldBadge)
                 ScheduleCollapse();
+            // The read-only icon never expands, so its auto-hide, cancelled on enter, restarts here.
+            if (_readOnlyIcon) StartAutoHide();
         };
 
         _status = new TextBlock
@@ -1596,6 +1599,7 @@ internal sealed class BubbleWindow : Window
         StopBadgeFollow();
         CancelCollapse();
         CancelAutoHide();
+        _errorTimer?.Stop();
         CloseFlyout();
 
         _status.Visibility = Visibility.Collapsed;
@@ -1776,8 +1780,9 @@ internal sealed class BubbleWindow : Window
         UpdateLayout();
 
         // A new one-shot timer is made for each error and stops itself, so the message shows for 3
-        // s before the whole bubble hides.
-        var timer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher)
+        // s before the whole bubble hides. Reset stops it, so it never hides a later showing.
+        _errorTimer?.Stop();
+        var timer = _errorTimer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher)
         {
             Interval = TimeSpan.FromSeconds(3),
         };

@@ -29,11 +29,13 @@ public partial class PlansWindow : UserControl
         _api = api;
         _auth = auth;
         PlansList.ItemsSource = _plans;
-        // Evaluated once, when the control is built.
-        ManageSubLink.Visibility = _auth.IsLoggedIn ? Visibility.Visible : Visibility.Collapsed;
         // Loaded fires again each time the control is put back into the visual tree, so every
-        // visit to the Plans page reloads the plans.
-        Loaded += async (_, _) => await LoadAsync();
+        // visit to the Plans page reloads the plans and shows the manage link only when signed in.
+        Loaded += async (_, _) =>
+        {
+            ManageSubLink.Visibility = _auth.IsLoggedIn ? Visibility.Visible : Visibility.Collapsed;
+            await LoadAsync();
+        };
     }
 
     private async Task LoadAsync()

@@ -108,61 +108,70 @@ public sealed class PortableUpdateService
 		var root = Path.Combine(Path.GetTempPath(), "CalbeRenUpdate_" + id);
 		var script = Path.Combine(Path.GetTempPath(), "CalbeRenApply_" + id + ".cmd");
 
-		Directory.CreateDirectory(root);
-		status.Report("Downloading update…");
-
-		var zipPath = Path.Combine(root, "update.zip");
-		using (var cts = new CancellationTokenSource(TimeSpan.FromMinutes(10)))
+		try
 		{
-			using var resp = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
-			resp.EnsureSuccessStatusCode();
-			await using var fs = File.Create(zipPath);
-			await resp.Content.CopyToAsync(fs, cts.Token).ConfigureAwait(false);
-		}
+			Directory.CreateDirectory(root);
+			status.Report("Downloading update…");
 
-		status.Report("Preparing…");
-		var extractDir = Path.Combine(root, "extracted");
-		ZipFile.ExtractToDirectory(zipPath, extractDir);
+			var zipPath = Path.Combine(root, "update.zip");
+			using (var cts = new CancellationTokenSource(TimeSpan.FromMinutes(10)))
+			{
+				using var resp = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
+				resp.EnsureSuccessStatusCode();
+				await using var fs = File.Create(zipPath);
+				await resp.Content.CopyToAsync(fs, cts.Token).ConfigureAwait(false);
+			}
 
-		// Locate the payload root rather than assuming a fixed zip shape.
-		var payloadRoot = PortableLayout.ResolvePayloadRoot(extractDir)
-		                  ?? throw new InvalidOperationException("The downloaded update looks incomplete (no app files).");
+			status.Report("Preparing…");
+			var extractDir = Path.Combine(root, "extracted");
+			ZipFile.ExtractToDirectory(zipPath, extractDir);
 
-		var currentDir = Path.GetDirectoryName(Environment.ProcessPath)
-		                 ?? throw new InvalidOperationException("Couldn't locate the app folder.");
+			// Locate the payload root rather than assuming a fixed zip shape.
+			var payloadRoot = PortableLayout.ResolvePayloadRoot(extractDir)
+			                  ?? throw new InvalidOperationException("The downloaded update looks incomplete (no app files).");
 
-		string swapSource, newLauncher = null, launcherTarget = null;
+			var currentDir = Path.GetDirectoryName(Environment.ProcessPath)
+			                 ?? throw new InvalidOperationException("Couldn't locate the app folder.");
 
-		if (PortableLayout.HasLauncherLayout(payloadRoot))
-		{
-			// Launcher layout: copy the payload's app/ over the running app folder, and bring along its
-			// packaged launcher for the portable root.
-			swapSource = Path.Combine(payloadRoot, "app");
-			newLauncher = PortableLayout.FindPackagedLauncher(payloadRoot);
-			var portableRoot = Directory.GetParent(currentDir)?.FullName;
-			if (newLauncher != null && portableRoot != null)
-				launcherTarget = PortableLayout.ResolveLauncherTarget(portableRoot, Path.GetFileName(newLauncher));
+			string swapSource, newLauncher = null, launcherTarget = null;
+
+			if (PortableLayout.HasLauncherLayout(payloadRoot))
+			{
+				// Launcher layout: copy the payload's app/ over the running app folder, and bring along its
+				// packaged launcher for the portable root.
+				swapSource = Path.Combine(payloadRoot, "app");
+				newLauncher = PortableLayout.FindPackagedLauncher(payloadRoot);
+				var portableRoot = Directory.GetParent(currentDir)?.FullName;
+				if (newLauncher != null && portableRoot != null)
+					launcherTarget = PortableLayout.ResolveLauncherTarget(portableRoot, Path.GetFileName(newLauncher));
+				else
+					newLauncher = null;		// can't locate the target root — skip the replacement rather than guess
+			}
 			else
-				newLauncher = null;		// can't locate the target root — skip the replacement rather than guess
-		}
-		else
-		{
-			// Legacy layout: the payload root is itself the app folder (overwritten in place).
-			swapSource = payloadRoot;
-		}
+			{
+				// Legacy layout: the payload root is itself the app folder (overwritten in place).
+				swapSource = payloadRoot;
+			}
 
-		File.WriteAllText(script, BuildSwapScript(Environment.ProcessId, swapSource, currentDir, newLauncher, launcherTarget, root));
+			File.WriteAllText(script, BuildSwapScript(Environment.ProcessId, swapSource, currentDir, newLauncher, launcherTarget, root));
 
-		status.Report("Restarting to finish the update…");
-		// Run the swap helper directly via cmd; CreateNoWindow/Hidden keeps the console out of sight.
-		Process.Start(new ProcessStartInfo
+			status.Report("Restarting to finish the update…");
+			// Run the swap helper directly via cmd; CreateNoWindow/Hidden keeps the console out of sight.
+			Process.Start(new ProcessStartInfo
+			{
+				FileName = "cmd.exe",
+				Arguments = $"/c \"\"{script}\"\"",
+				CreateNoWindow = true,
+				UseShellExecute = false,
+				WindowStyle = ProcessWindowStyle.Hidden
+			});
+		}
+		catch
 		{
-			FileName = "cmd.exe",
-			Arguments = $"/c \"\"{script}\"\"",
-			CreateNoWindow = true,
-			UseShellExecute = false,
-			WindowStyle = ProcessWindowStyle.Hidden
-		});
+			// A failed download, extraction or start leaves nothing behind in %TEMP%.
+			try { Directory.Delete(root, true); File.Delete(script); } catch { }
+			throw;
+		}
 
 		_requestExit();
 	}
@@ -178,6 +187,7 @@ public sealed class PortableUpdateService
 		var lines = new List<string>
 		{
 			"@echo off",
+			"chcp 65001 >nul",		// the script is written as UTF-8, so non-ASCII paths read right
 			@"set LOG=%TEMP%\CalbeRen-update.log",
 			$"echo ==== %date% %time% applying update (pid {pid}) ==== >> \"%LOG%\"",
 			// Wait for the app to exit.
