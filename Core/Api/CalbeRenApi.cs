@@ -4,7 +4,7 @@ using System.Text.Json;
 
 namespace CalbeRen.Core.Api;
 
-// Client of the backend service: HTTP + camelCase JSON (design.md §4).
+// Client of the backend service: HTTP + camelCase JSON.
 public class CalbeRenApi
 {
     public const string DefaultBaseUrl = "https://api.product-site.example";

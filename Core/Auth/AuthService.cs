@@ -4,7 +4,7 @@ using CalbeRen.Core.Api;
 
 namespace CalbeRen.Core.Auth;
 
-// The signed-in session: sign-in, token refresh, sign-out and the billing portal (design.md §4).
+// The signed-in session: sign-in, token refresh, sign-out and the billing portal.
 // The session lives in the token store, so a new AuthService on the same store starts signed in.
 public class AuthService
 {
@@ -36,8 +36,7 @@ public class AuthService
     // Throws ApiException (401) when the e-mail and password are refused.
     public async Task SignInAsync(string email, string password)
     {
-        var answer = await Post<TokenAnswer>("v1/auth/login", new { email, password, deviceId = DeviceId, deviceName = _deviceName });
-        Keep(answer);
+        Keep(await Post<TokenAnswer>("v1/auth/login", new { email, password, deviceId = DeviceId, deviceName = _deviceName }));
         AuthStateChanged?.Invoke(true);
     }
 

@@ -214,7 +214,7 @@ public sealed class DictationController
         {
             return await _api.TranscribeAsync(wav, Options(), _auth.EffectiveApiKey, _auth.DeviceId, default);
         }
-        catch (ApiException api) when (api.IsAuthError && _auth.IsLoggedIn)
+        catch (ApiException ex) when (ex.IsAuthError && _auth.IsLoggedIn)
         {
             if (!await _auth.EnsureValidAccessTokenAsync(true)) throw;
             return await _api.TranscribeAsync(wav, Options(), _auth.EffectiveApiKey, _auth.DeviceId, default);

@@ -1,4 +1,4 @@
-// Stand-in for the program's backend service (design.md §4), which cannot be had here. It does the
+// Stand-in for the program's backend service, which cannot be had here. It does the
 // work it can: accounts and sessions in memory, an unpaid billing stand-in, plans from plans.json, text
 // tidying in place of rewriting, the recording's length in place of speech recognition, a daily free quota.
 using System.Buffers.Binary;

@@ -1,4 +1,4 @@
-// Stand-in for the program's backend service (design.md §4); the service itself lives in Backend.cs.
+// Stand-in for the program's backend service; the service itself lives in Backend.cs.
 // dotnet run --project stubs/ApiServer -- --urls http://127.0.0.1:5080 [--token-minutes 60] [--free-transforms 50]
 using CalbeRen.ApiServer;
 

@@ -43,10 +43,9 @@ public class DictationTests(ApiServerFixture server) : IClassFixture<ApiServerFi
 
     sealed class Sounds : ISounds
     {
-        public readonly List<string> Played = [];
-        public void Start() => Played.Add("start");
-        public void Stop() => Played.Add("stop");
-        public void Error() => Played.Add("error");
+        public void Start() { }
+        public void Stop() { }
+        public void Error() { }
     }
 
     sealed class History : IHistoryStore
