@@ -175,8 +175,7 @@ public partial class App : System.Windows.Application
         ThemeManager.Initialize();
         _startMinimized = e.Args.Any(a => string.Equals(a, "--startup", StringComparison.OrdinalIgnoreCase));
 
-        var dir = AppPaths.BaseDir;
-        Log($"=== startup === portable={AppPaths.IsPortable} dir={dir} minimized={_startMinimized}");
+        Log($"=== startup === portable={AppPaths.IsPortable} dir={AppPaths.BaseDir} minimized={_startMinimized}");
 
         // Single instance.
         _singleInstance = new Mutex(true, "Local\\CalbeRen.SingleInstance", out bool createdNew);
@@ -388,7 +387,7 @@ public partial class App : System.Windows.Application
         if (AppPaths.IsPortable)
         {
             // Probe right away instead of waiting for the hourly tick.
-            _ = CheckPortableUpdateAtStartupAsync();
+            _ = CheckPortableUpdateInBackgroundAsync();
         }
 
         _updateRecheckTimer.Tick += (_, _) => RecheckForUpdates();
@@ -446,7 +445,7 @@ public partial class App : System.Windows.Application
         if (_updateAvailable) { _updateRecheckTimer.Stop(); return; }
 
         // Portable builds never use Velopack (it has no per-user install home).
-        if (AppPaths.IsPortable) _ = CheckPortableUpdateAtStartupAsync();
+        if (AppPaths.IsPortable) _ = CheckPortableUpdateInBackgroundAsync();
         else if (!PackagedApp.IsPackaged) _update.CheckAsync(); // Store builds update through the Store.
     }
 
@@ -536,7 +535,7 @@ public partial class App : System.Windows.Application
         _cycleHook?.Dispose();
         // The persisted modifiers are the Win32 MOD_* bits, which LowLevelHotKey.Mods mirrors.
         _cycleHook = new LowLevelHotKey(_settings.CycleHotKeyVirtualKey,
-            (LowLevelHotKey.Mods)(int)_settings.CycleHotKeyModifiers,
+            (LowLevelHotKey.Mods)_settings.CycleHotKeyModifiers,
             () => Application.Current.Dispatcher.BeginInvoke(new Action(CycleSavedPair)), swallow: true);
         _cycleHook.Start();
     }
@@ -572,9 +571,9 @@ public partial class App : System.Windows.Application
         // Position of the current pair in the sequence.
         string curIn = _settings.EffectiveInputLanguage, curOut = _settings.OutputLanguage;
         // Compared against EffectiveInputLanguage, not the raw InputLanguage.
-        int idx2 = pairs.FindIndex(p => PairVal(p, "input") == curIn && PairVal(p, "output") == curOut);
-        int next2 = idx2 < 0 ? 0 : (idx2 + 1) % pairs.Count;
-        var pair = pairs[next2];
+        int pairIndex = pairs.FindIndex(p => PairVal(p, "input") == curIn && PairVal(p, "output") == curOut);
+        int nextPairIndex = pairIndex < 0 ? 0 : (pairIndex + 1) % pairs.Count;
+        var pair = pairs[nextPairIndex];
         _settings.InputLanguage = PairVal(pair, "input");
         _settings.OutputLanguage = PairVal(pair, "output");
         SaveSettings(_settings);
@@ -641,8 +640,7 @@ public partial class App : System.Windows.Application
     private void ShowWritingProfileToast(WritingProfile profile, bool saved = false)
     {
         // For example "Saved: German → English · Improve".
-        var text = (saved ? "Saved: " : "") + WritingProfileTitle(profile) + " · " + ModeName(profile.TransformMode);
-        LanguageToast.Show(text);
+        LanguageToast.Show((saved ? "Saved: " : "") + WritingProfileTitle(profile) + " · " + ModeName(profile.TransformMode));
     }
 
     private void ShowLanguageToast()
@@ -686,8 +684,8 @@ public partial class App : System.Windows.Application
             var c = new System.Globalization.CultureInfo(code);
             // Region-specific codes use their neutral parent, for example "pt-BR" gives
             // "Portuguese". A code CultureInfo rejects throws and is returned unchanged.
-            var def = c.IsNeutralCulture ? c : c.Parent;
-            return string.IsNullOrEmpty(def.EnglishName) ? code : def.EnglishName;
+            var neutral = c.IsNeutralCulture ? c : c.Parent;
+            return string.IsNullOrEmpty(neutral.EnglishName) ? code : neutral.EnglishName;
         }
         catch { return code; }
     }
@@ -818,7 +816,7 @@ public partial class App : System.Windows.Application
 
     /// <summary>A portable build checks for a newer release package without requiring the About tab.
     /// Silent unless there is something to install, at which point the tray announces it.</summary>
-    private async Task CheckPortableUpdateAtStartupAsync()
+    private async Task CheckPortableUpdateInBackgroundAsync()
     {
         if (_portableUpdates is null) return;
         // ConfigureAwait(false) may continue on a pool thread, so the UI work below goes through

@@ -93,10 +93,10 @@ public sealed class HistoryRowVm : INotifyPropertyChanged
 
     private static string Shorten(string text)
     {
-        var one = text.ReplaceLineEndings(" ").Trim();
+        var oneLine = text.ReplaceLineEndings(" ").Trim();
         // Line endings are flattened before counting. For example, 200 chars become the first 150,
         // trailing spaces trimmed, plus "…", so at most 151 chars.
-        return one.Length > CollapsedChars ? one[..CollapsedChars].TrimEnd() + "…" : one;
+        return oneLine.Length > CollapsedChars ? oneLine[..CollapsedChars].TrimEnd() + "…" : oneLine;
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;

@@ -97,8 +97,7 @@ public sealed class PortableUpdateService
 			return url;
 		}
 
-		var b = new UriBuilder(zip) { Scheme = feed.Scheme, Host = feed.Host, Port = -1 };
-		return b.Uri.ToString();
+		return new UriBuilder(zip) { Scheme = feed.Scheme, Host = feed.Host, Port = -1 }.Uri.ToString();
 	}
 
 	/// <summary>Downloads the portable zip, swaps the install folder via the helper, and exits.</summary>

@@ -284,8 +284,8 @@ internal sealed class PromptComposer : Window
 		base.OnSourceInitialized(e);
 
 		var hwnd = new WindowInteropHelper(this).Handle;
-		var ex = GetWindowLong(hwnd, GWL_EXSTYLE);
-		SetWindowLong(hwnd, GWL_EXSTYLE, ex | WS_EX_TOOLWINDOW);
+		var exStyle = GetWindowLong(hwnd, GWL_EXSTYLE);
+		SetWindowLong(hwnd, GWL_EXSTYLE, exStyle | WS_EX_TOOLWINDOW);
 
 		// Ask DWM to round the corners (Windows 11).
 		if (Environment.OSVersion.Version.Build >= 22000)
@@ -317,8 +317,8 @@ internal sealed class PromptComposer : Window
 	/// <summary>A round button with a soft amber tint that deepens on hover, and no border.</summary>
 	private static Style RoundButtonStyle()
 	{
-		var s = new Style(typeof(Button));
-		var t = new ControlTemplate(typeof(Button));
+		var style = new Style(typeof(Button));
+		var template = new ControlTemplate(typeof(Button));
 		var bg = new FrameworkElementFactory(typeof(Border), "bg");
 		bg.SetValue(Border.BackgroundProperty, AccentTint);
 		bg.SetValue(Border.CornerRadiusProperty, new CornerRadius(12));
@@ -326,13 +326,13 @@ internal sealed class PromptComposer : Window
 		content.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Center);
 		content.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
 		bg.AppendChild(content);
-		t.VisualTree = bg;
+		template.VisualTree = bg;
 		var hover = new Trigger { Property = IsMouseOverProperty, Value = true };
 		hover.Setters.Add(new Setter(Border.BackgroundProperty, Frozen(0x44, 0xB4, 0x53, 0x09), "bg"));
-		t.Triggers.Add(hover);
-		s.Setters.Add(new Setter(TemplateProperty, t));
-		s.Setters.Add(new Setter(BorderThicknessProperty, new Thickness(0)));
-		return s;
+		template.Triggers.Add(hover);
+		style.Setters.Add(new Setter(TemplateProperty, template));
+		style.Setters.Add(new Setter(BorderThicknessProperty, new Thickness(0)));
+		return style;
 	}
 
 	private static SolidColorBrush Frozen(byte r, byte g, byte b)

@@ -325,8 +325,7 @@ public partial class SettingsWindow : UserControl
                 on.Click += (_, _) => Change(() => d["enabled"] = on.IsChecked == true ? "true" : "false");
                 row.Children.Add(on);
             }
-            var label = new TextBlock { Text = text(item), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
-            row.Children.Add(label);
+            row.Children.Add(new TextBlock { Text = text(item), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center });
             host.Children.Add(row);
         }
         if (items.Count == 0) host.Children.Add(new TextBlock { Text = "None yet.", Style = (Style)FindResource("Label") });
