@@ -643,8 +643,7 @@ internal sealed class BubbleWindow : Window
                 Style = FlyoutItemStyle,
             };
             // Each row captures its own name, so a click reports the language of that row.
-            string picked = name;
-            item.Click += (_, _) => { CloseLanguageMenu(); OnPickOutputLanguage?.Invoke(picked); };
+            item.Click += (_, _) => { CloseLanguageMenu(); OnPickOutputLanguage?.Invoke(name); };
             _languageList.Children.Add(item);
         }
     }
@@ -803,8 +802,7 @@ internal sealed class BubbleWindow : Window
             };
 
             // The click passes the untrimmed body; the trimmed copy is used only for the tooltip.
-            string promptText = body;
-            button.Click += (_, _) => { CloseFlyout(); _onCustom(promptText); };
+            button.Click += (_, _) => { CloseFlyout(); _onCustom(body); };
             _flyoutList.Children.Add(button);
         }
     }
@@ -1239,7 +1237,7 @@ internal sealed class BubbleWindow : Window
         _posBelow = preferBelow;
         // Without a selection rect, the cursor point is used. Going below adds 8 px so the bubble
         // clears the cursor.
-        _posY = selectionBounds is Rect sb2 ? (_posBelow ? sb2.Bottom : sb2.Top) : fallbackPixelY + (_posBelow ? 8 : 0);
+        _posY = selectionBounds is Rect sb2 ? (_posBelow ? sb2.Bottom : sb2.Top) : fallbackPixelY + (_posBelow ? CursorClearancePx : 0);
 
         Position(_posX, _posY, _posBelow);
         Diag.Log(
@@ -1361,7 +1359,7 @@ internal sealed class BubbleWindow : Window
 
         // Targets that move by under 2 DIPs are ignored, so a jittery anchor does not restart the
         // chase on every call.
-        if (_badgeHasTarget && Math.Abs(left - _badgeTargetLeft) < 2.0 && Math.Abs(cappedTop - _badgeTargetTop) < 2.0)
+        if (_badgeHasTarget && Math.Abs(left - _badgeTargetLeft) < BadgeFollowDeadZonePx && Math.Abs(cappedTop - _badgeTargetTop) < BadgeFollowDeadZonePx)
             return; // already headed there
         _badgeTargetLeft = left;
         _badgeTargetTop = cappedTop;
@@ -1744,7 +1742,7 @@ internal sealed class BubbleWindow : Window
         _posX = pixelX;
         _posBelow = true;
         // The icon is placed 8 px under the point and then a further 14 DIPs by Position.
-        _posY = pixelY + 8;
+        _posY = pixelY + CursorClearancePx;
         Position(_posX, _posY, _posBelow);
 
         // The read-only icon always auto-hides after 4.5 s unless it is hovered.
@@ -1841,11 +1839,11 @@ internal sealed class BubbleWindow : Window
     {
         base.OnSourceInitialized(e);
         IntPtr hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-        int ex = GetWindowLong(hwnd, GWL_EXSTYLE);
+        int exStyle = GetWindowLong(hwnd, GWL_EXSTYLE);
         // WS_EX_NOACTIVATE keeps clicks on the bubble from taking focus away from the app holding
         // the selection. WS_EX_TOOLWINDOW keeps the bubble out of Alt+Tab. The existing extended
         // style is OR-ed so the bits WPF set are kept.
-        SetWindowLong(hwnd, GWL_EXSTYLE, ex | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW);
+        SetWindowLong(hwnd, GWL_EXSTYLE, exStyle | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW);
 
         ApplyRoundedCorners(hwnd);
 

@@ -18,36 +18,36 @@ public sealed partial class SelectionBubble : IDisposable
         // This reason stands when no running spreadsheet object is found.
         diag = "com=unavailable";
         dynamic? app = null;
-        dynamic? act = null;
-        dynamic? acell = null;
+        dynamic? activeWindow = null;
+        dynamic? activeCell = null;
         bool comOk = InitializeComForThread();
         try
         {
             app = GetActiveComObject("Excel.Application");
             if (app == null) return false;
-            act = ((dynamic)app).ActiveWindow;
-            acell = ((dynamic)app).ActiveCell;
-            if (act == null || acell == null)
+            activeWindow = app.ActiveWindow;
+            activeCell = app.ActiveCell;
+            if (activeWindow == null || activeCell == null)
             {
                 diag = "com=no-active-cell";
                 return false;
             }
-            var pl = Convert.ToDouble(acell.Left);
-            var pt = Convert.ToDouble(acell.Top);
-            var pr = pl + Convert.ToDouble(acell.Width);
-            var pb = pt + Convert.ToDouble(acell.Height);
+            var leftPt = Convert.ToDouble(activeCell.Left);
+            var topPt = Convert.ToDouble(activeCell.Top);
+            var rightPt = leftPt + Convert.ToDouble(activeCell.Width);
+            var bottomPt = topPt + Convert.ToDouble(activeCell.Height);
             // Cell edges come back in points, so each corner is converted separately and the pixel
             // width is the difference, e.g. Left 48, Width 64 gives edges at 48 and 112 points.
-            var ldx = Convert.ToDouble(act.PointsToScreenPixelsX((int)Math.Round(pl)));
-            var ldy = Convert.ToDouble(act.PointsToScreenPixelsY((int)Math.Round(pt)));
-            var rdx = Convert.ToDouble(act.PointsToScreenPixelsX((int)Math.Round(pr)));
-            var rdy = Convert.ToDouble(act.PointsToScreenPixelsY((int)Math.Round(pb)));
+            var leftPx = Convert.ToDouble(activeWindow.PointsToScreenPixelsX((int)Math.Round(leftPt)));
+            var topPx = Convert.ToDouble(activeWindow.PointsToScreenPixelsY((int)Math.Round(topPt)));
+            var rightPx = Convert.ToDouble(activeWindow.PointsToScreenPixelsX((int)Math.Round(rightPt)));
+            var bottomPx = Convert.ToDouble(activeWindow.PointsToScreenPixelsY((int)Math.Round(bottomPt)));
             // A negative extent is clamped to zero size.
             rect = new Rect(
-                ldx,
-                ldy,
-                Math.Max(0, rdx - ldx),
-                Math.Max(0, rdy - ldy));
+                leftPx,
+                topPx,
+                Math.Max(0, rightPx - leftPx),
+                Math.Max(0, bottomPx - topPx));
             if (!IsPlausibleSpreadsheetCellRect(rect, win, haveWin))
             {
                 diag = "com=implausible";
@@ -64,8 +64,8 @@ public sealed partial class SelectionBubble : IDisposable
         }
         finally
         {
-            ReleaseComObject(acell);
-            ReleaseComObject(act);
+            ReleaseComObject(activeCell);
+            ReleaseComObject(activeWindow);
             ReleaseComObject(app);
             // Uninitialize only when this call's COM initialization succeeded.
             if (comOk) CoUninitialize();

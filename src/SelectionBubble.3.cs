@@ -34,7 +34,7 @@ public sealed partial class SelectionBubble : IDisposable
         // CoInitializeEx returns an HRESULT; any non-negative value (S_OK, or S_FALSE when COM is
         // already initialized on this thread) counts as success, and a failed or missing native
         // call reports false instead of throwing.
-        try { return CoInitializeEx(nint.Zero, 0) >= 0; } // S_OK or S_FALSE
+        try { return CoInitializeEx(nint.Zero, COINIT_MULTITHREADED) >= 0; } // S_OK or S_FALSE
         catch { return false; }
     }
 
@@ -320,7 +320,7 @@ public sealed partial class SelectionBubble : IDisposable
                 ? await _injector.CopySelectionAsync().ConfigureAwait(true)
                 : null;
             // Whole-field grabs over 2000 characters are rejected, like oversized paragraphs.
-            if (!string.IsNullOrWhiteSpace(whole) && whole.Length <= 2000)
+            if (!string.IsNullOrWhiteSpace(whole) && whole.Length <= WholeFieldCharCap)
             {
                 text = whole;
                 // The whole-field text came from the clipboard, so there is no UIA range to write
@@ -382,9 +382,9 @@ public sealed partial class SelectionBubble : IDisposable
         // Canvas web documents attribute the whole document to one range, so no paragraph can be
         // scoped there.
         if (IsCanvasWebDoc()) return null;
-        GetCursorPos(out var now);
+        GetCursorPos(out var pt);
         foreach (var element in AutomationCandidates(
-            now,
+            pt,
             SelectionTrigger.Summon,
             allowAncestors: ForegroundShowsOwnSelectionUi()))
         {
@@ -407,11 +407,11 @@ public sealed partial class SelectionBubble : IDisposable
             string text;
             // Reading one character past the limit shows overflow without pulling the whole
             // document.
-            try { text = scoped.GetText(2001); }
+            try { text = scoped.GetText(ParagraphCharCap + 1); }
             catch { continue; }
             if (string.IsNullOrWhiteSpace(text)) continue;
             // An oversized paragraph stops the search rather than trying other candidates.
-            if (text.Length > 2000) return null;
+            if (text.Length > ParagraphCharCap) return null;
             var scopedReadOnly = TryGetReadOnlyAttribute(scoped);
             // Only an explicit read-only answer rejects; an unknown (null) value is passed on to
             // the editability check.
@@ -421,7 +421,7 @@ public sealed partial class SelectionBubble : IDisposable
                 element,
                 scopedElement,
                 scopedReadOnly,
-                now,
+                pt,
                 SelectionTrigger.Summon))
             {
                 continue;
@@ -566,16 +566,16 @@ public sealed partial class SelectionBubble : IDisposable
         if (CursorOverBubble()) return;                    // Edit/✕ live inside the bubble window
         if (ClipboardShortcutSuppressed()) return;
 
-        GetCursorPos(out var now);
+        GetCursorPos(out var pt);
         long t = Environment.TickCount64;
         long sinceLastClick = t - _lastClickTick;
-        bool dragged = Math.Abs(now.X - _mouseDownPoint.X) >= MouseSelectionDragX
-            || Math.Abs(now.Y - _mouseDownPoint.Y) >= MouseSelectionDragY;
+        bool dragged = Math.Abs(pt.X - _mouseDownPoint.X) >= MouseSelectionDragX
+            || Math.Abs(pt.Y - _mouseDownPoint.Y) >= MouseSelectionDragY;
         // A repeat click is one within 500ms and 8px of the previous release; each such release
         // extends the click run.
-        bool repeatClick = t - _lastClickTick <= 500
-            && Math.Abs(now.X - _lastClickPoint.X) <= 8
-            && (Math.Abs(now.Y - _lastClickPoint.Y) <= 8);
+        bool repeatClick = t - _lastClickTick <= DoubleClickMs
+            && Math.Abs(pt.X - _lastClickPoint.X) <= DoubleClickPx
+            && (Math.Abs(pt.Y - _lastClickPoint.Y) <= DoubleClickPx);
 
         // A drag or a repeated click (double/triple) is a likely selection gesture.
         _lastMouseSelectionLikely = dragged || repeatClick;
@@ -587,14 +587,14 @@ public sealed partial class SelectionBubble : IDisposable
         // The release is recorded even for plain clicks, so the next release can be judged as a
         // repeat of it.
         _lastClickTick = t;
-        _lastClickPoint = now;
+        _lastClickPoint = pt;
         if (!_lastMouseSelectionLikely)
         {
             // Log plain clicks (throttled) so failed drag detection shows up.
             if (t - _lastPlainClickLogTick > 2000)
             {
                 _lastPlainClickLogTick = t;
-                Diag.Log($"[bubble] click ignored: moved {Math.Abs(now.X - _mouseDownPoint.X)}x{Math.Abs(now.Y - _mouseDownPoint.Y)}px " +
+                Diag.Log($"[bubble] click ignored: moved {Math.Abs(pt.X - _mouseDownPoint.X)}x{Math.Abs(pt.Y - _mouseDownPoint.Y)}px " +
                     $"(drag needs {MouseSelectionDragX}x{MouseSelectionDragY}), {sinceLastClick}ms since the last click");
             }
             return;
@@ -681,10 +681,10 @@ public sealed partial class SelectionBubble : IDisposable
         bool clipboardShortcut =
             ctrlDown && (vk == 0x43 || vk == 0x58 || vk == 0x2D);              // C X Ins
         // Ctrl+V and Shift+Insert are passed as non-copy shortcuts (false) to the suppression.
-        bool selectionRestore =
+        bool pasteShortcut =
             (ctrlDown && vk == 0x56)                                            // Ctrl+V
             || (shiftDown && vk == 0x2D);                                       // Shift+Insert
-        if (clipboardShortcut || selectionRestore)
+        if (clipboardShortcut || pasteShortcut)
         {
             // Ctrl+Insert reaches the default arm, and the ctrlDown test there tells it apart from
             // Shift+Insert.

@@ -184,11 +184,11 @@ public sealed partial class SelectionBubble : IDisposable
                 if (!string.IsNullOrWhiteSpace(text))
                 {
                     // Anchor the bubble to the active cell's bottom-right corner.
-                    System.Nullable<System.Windows.Rect> anchor = default;
+                    System.Windows.Rect? anchor = null;
                     if (IsSpreadsheetForeground())
                     {
                         var cellRect = await RunOffThreadWithTimeoutAsync(
-                            () => TryReadActiveSpreadsheetCellRect(), 500, default(System.Windows.Rect?)).ConfigureAwait(true);
+                            () => TryReadActiveSpreadsheetCellRect(), CellRectReadTimeoutMs, default(System.Windows.Rect?)).ConfigureAwait(true);
                         // Zero-size rect at the cell's bottom-right corner, so the bubble sits at
                         // that point rather than over the cell.
                         if (cellRect is System.Windows.Rect r)
@@ -234,7 +234,7 @@ public sealed partial class SelectionBubble : IDisposable
             // mouse-up that summoned — an edge placement lands that click on the
             // bubble itself, and the conclusion condition cannot see the window
             // (Focusable=False).
-            _dismissSuppressedUntilTick = Environment.TickCount64 + 250;
+            _dismissSuppressedUntilTick = Environment.TickCount64 + DismissGraceMs;
             Diag.Log("[bubble] shown edit");
         }
         catch (Exception ex)
@@ -288,7 +288,7 @@ public sealed partial class SelectionBubble : IDisposable
         _wholeFieldCapture = false;
         _capturedApp = "excel";
         ShowBubble(new SelectionCapture("", Bounds: null, pt, Range: null));
-        _dismissSuppressedUntilTick = Environment.TickCount64 + 250;
+        _dismissSuppressedUntilTick = Environment.TickCount64 + DismissGraceMs;
     }
 
     /// <summary>
@@ -571,7 +571,7 @@ public sealed partial class SelectionBubble : IDisposable
         var target = LanguageName(TranslationLanguage());
         Diag.Log("[bubble] read-only selection on an allowed app/site — offering translation into " + target);
         _window.ShowReadOnlyIcon(pt.X, pt.Y, target, () => _ = TranslateReadOnlySelectionAsync(pt));
-        _dismissSuppressedUntilTick = Environment.TickCount64 + 250;
+        _dismissSuppressedUntilTick = Environment.TickCount64 + DismissGraceMs;
     }
 
     /// <summary>The read-only globe was clicked: translate the selection into

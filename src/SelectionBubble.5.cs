@@ -32,8 +32,8 @@ namespace CalbeRen.App
         /// The floor of 2 pixels keeps a tiny mouse jitter from counting as a selection drag, even
         /// if the system reports a smaller value.
         /// </summary>
-        private static readonly int MouseSelectionDragX = Math.Max(2, GetSystemMetrics(68));
-        private static readonly int MouseSelectionDragY = Math.Max(2, GetSystemMetrics(69));
+        private static readonly int MouseSelectionDragX = Math.Max(2, GetSystemMetrics(SM_CXDRAG));
+        private static readonly int MouseSelectionDragY = Math.Max(2, GetSystemMetrics(SM_CYDRAG));
         #endregion
 
         #region Prompt box

@@ -42,7 +42,7 @@ public sealed partial class SelectionBubble : IDisposable
 
             // The surrounding context is read off-thread, capped by a timeout — only for inputs
             // shorter than 600 chars; longer text is sent without it.
-            var context = sourceText.Length >= 600
+            var context = sourceText.Length >= ContextMaxLength
                 ? null
                 : await RunOffThreadWithTimeoutAsync(() => ReadSurroundingsContext(sourceText), UiaReadTimeoutMs);
             // A null context, from long text or a timed-out read, still goes through

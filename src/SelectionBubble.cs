@@ -571,7 +571,7 @@ public sealed partial class SelectionBubble : IDisposable
                 return false;
             // A count of zero is reported as failure, so callers fall back to the text-based
             // check.
-            count = (long)Convert.ToInt64(((dynamic)cells).Count);
+            count = Convert.ToInt64(((dynamic)cells).Count);
             return count > 0;
         }
         catch
