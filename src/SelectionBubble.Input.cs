@@ -794,7 +794,7 @@ public sealed partial class SelectionBubble : IDisposable
         _checkTimer.Start();
     }
 
-    /// <summary>Like RunOffThreadTimed but returns only the work result.</summary>
+    /// <summary>Like RunOffThreadTimedAsync but returns only the work result.</summary>
     private static async Task<T> RunOffThreadWithTimeoutAsync<T>(
         Func<T> work, int timeoutMs, T onTimeout = default!)
     {

@@ -105,7 +105,7 @@ public sealed partial class SelectionBubble : IDisposable
     private bool _lastMouseDragged;
     private long _lastPlainClickLogTick;
 
-    // Tick deadline before which dismissing the bubble is blocked.
+    // How long after showing the bubble dismissing it stays blocked.
     private const int DismissGraceMs = 250;
     /// <summary>
     /// Dismissing the bubble is ignored until this tick; DismissBlocked compares it with
